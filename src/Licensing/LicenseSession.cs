@@ -15,7 +15,7 @@ public sealed class LicenseSession : IDisposable
 {
     private static readonly JsonSerializerOptions Json = new() { PropertyNameCaseInsensitive = true };
     private readonly string app, device, directory, endpoint, checkpoint;
-    private readonly ECDsa verifier = ECDsa.Create();
+    private readonly ECDsa verifier = ECDsa.Create("ECDsa")!;
     /// <summary>
     /// Redirects are disabled so requests, including the Basic credentials, stay on the configured
     /// endpoint. A 6 s timeout bounds each UI-triggered wait.

@@ -165,7 +165,7 @@ internal sealed class Engine : IDisposable
         uint thread = N.GetWindowThreadProcessId(h, out uint pid);
         // The counter advances even when SetProp fails, so each stamp value is handed out only
         // once.
-        nint mark = new(++stamp);
+        nint mark = (nint)(++stamp);
         if (thread == 0 || !N.SetProp(h, Property, mark)) return null;
         Identity value = new(pid, thread, mark);
         identities[h] = value;

@@ -16,7 +16,7 @@ namespace Melnevan.ScreenVerteiler;
 internal static class InputRegression{internal static int Run(){int count=0;void chk(bool value,string name){count++;if(!value)throw new Exception(name);}
 // The constant handles 123 and 45 act as the window handle and its companion identity; the Release
 // checks below reject 124 and 46 as a different window or a reused handle.
-[DllImport("user32.dll")]static extern nint GetThreadDpiAwarenessContext();[DllImport("user32.dll")]static extern bool AreDpiAwarenessContextsEqual(nint a,nint b);IntPtr h=new(123),h2=new(45);Point p=new(420,330);
+[DllImport("user32.dll")]static extern nint GetThreadDpiAwarenessContext();[DllImport("user32.dll")]static extern bool AreDpiAwarenessContextsEqual(nint a,nint b);IntPtr h=(nint)123,h2=(nint)45;Point p=new(420,330);
     // Each start is checked at 100, just below uint.MaxValue and at 5; start-20 and start+30 then
     // wrap around zero, so every Begin and Release check must hold across tick-counter wraparound.
     foreach(uint start in new uint[]{100,unchecked(uint.MaxValue-10),5}){uint down=start-20,up=start+30,late=start+31;
@@ -26,8 +26,8 @@ internal static class InputRegression{internal static int Run(){int count=0;void
         // refuse it even though the same Down matched at start.
         chk(Begin(d,u,start,9,false),"queued matching release remains valid when physical button is already up");chk(Begin(d,u,start,9,true),"queued UP after native START permits mouse drag");chk(!Begin(d,u,late,9,true),"completed click cannot begin keyboard move");
         chk(!Begin(d,null,start,10,true),"consumed Down cannot begin again");chk(!Begin(d,null,down-1,0,true),"future Down cannot belong to old native START");chk(!Begin(d,u with{Time=start},start,0,true),"completed same-tick click is conservative");
-        chk(Release(u,h,10,start,h2,late),"matching immutable release across timestamp wrap");chk(!Release(u,h,0,start,h2,late),"keyboard fallback DownSequence zero rejects mouse UP");chk(!Release(u,h,12,start,h2,late),"UP belongs to exactly one Down");chk(!Release(u,new(124),10,start,h2,late),"UP belongs to matching HWND");
-        chk(!Release(u,h,10,start,new(46),late),"reused HWND identity rejected");chk(!Release(u,h,10,start+1,h2,late),"different native START rejected");chk(!Release(u with{Frame=null},h,10,start,h2,late),"missing drag-frame rejected");chk(!Release(u with{Time=start-1},h,10,start,h2,late),"old UP before native START rejected");chk(!Release(u,h,10,start,h2,up-1),"future UP relative to native END rejected");
+        chk(Release(u,h,10,start,h2,late),"matching immutable release across timestamp wrap");chk(!Release(u,h,0,start,h2,late),"keyboard fallback DownSequence zero rejects mouse UP");chk(!Release(u,h,12,start,h2,late),"UP belongs to exactly one Down");chk(!Release(u,(nint)124,10,start,h2,late),"UP belongs to matching HWND");
+        chk(!Release(u,h,10,start,(nint)46,late),"reused HWND identity rejected");chk(!Release(u,h,10,start+1,h2,late),"different native START rejected");chk(!Release(u with{Frame=null},h,10,start,h2,late),"missing drag-frame rejected");chk(!Release(u with{Time=start-1},h,10,start,h2,late),"old UP before native START rejected");chk(!Release(u,h,10,start,h2,up-1),"future UP relative to native END rejected");
         // Rebinding u with a new point and Shift state must leave the earlier copy unchanged; the
         // release data must stay immutable once it has been captured.
         var before=u;u=u with{Point=new(2800,700),Shift=false};chk(before.Point==p&&before.Shift,"release position and modifier immutable");}

@@ -67,7 +67,7 @@ internal sealed class MainForm : Form
             var screen = Screen.FromControl(this).WorkingArea;
             // Minimum size scales with DPI but is capped to the working area, so at 192 DPI the
             // 360×300 minimum becomes 720×600 unless the screen is smaller.
-            MinimumSize = new(Math.Min(screen.Width, 360 * DeviceDpi / 96), Math.Min(screen.Height, 300 * DeviceDpi / 96));
+            MinimumSize = new(Math.Min(screen.Width, 360 * (int)N.GetDpiForWindow(Handle) / 96), Math.Min(screen.Height, 300 * (int)N.GetDpiForWindow(Handle) / 96));
             if (WindowState == FormWindowState.Normal)
             {
                 Width = Math.Min(Width, screen.Width); Height = Math.Min(Height, screen.Height);
@@ -87,7 +87,7 @@ internal sealed class MainForm : Form
         };
         flow.ClientSizeChanged += (_, _) => adapt();
         Shown += (_, _) => { adapt(); Extent(); };
-        DpiChanged += (_, _) => { adapt(); Extent(); };
+        Resize += (_, _) => { adapt(); Extent(); };
         void Section(string t, int size = 10)
         {
             var label = new Label { Text = t, AutoSize = true, Font = new("Segoe UI", size, size > 12 ? FontStyle.Bold : FontStyle.Regular) }; Add(label);
