@@ -45,7 +45,7 @@ internal static class Program
         {
             start.Stop();
             try { Tests.Run(report); result = 0; }
-            catch (Exception e) { Console.Error.WriteLine("Selbsttest fehlgeschlagen: " + e.Message); }
+            catch (Exception e) { Console.Error.WriteLine("Selbsttest fehlgeschlagen: " + e); }
             context.ExitThread();
         };
         start.Start();

@@ -1,0 +1,32 @@
+using System.Diagnostics;
+using System.Text.Json;
+
+namespace Melnevan.ScreenVerteiler.Tests;
+
+public sealed class StartTests
+{
+    [Fact]
+    public void FirstStartShowsSettingsWithLicenceStripAndActivation()
+    {
+        using var app = new App();
+        var dialog = App.Wait(() => App.Forms().FirstOrDefault(f => f.Text == "Lizenz aktivieren" && f.Visible));
+        var strip = app.Ui(() => string.Join("|", app.Form.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Select(i => i.Text)));
+        Assert.Equal("Lizenz|Lizenzprüfung erforderlich · Deine Dateien bleiben erhalten", strip);
+        Assert.Equal("Melnevan Screen Verteiler", app.Form.Text);
+        Assert.True(dialog.Modal);
+    }
+
+    [Fact]
+    public void SelfTestPassesEveryCheck()
+    {
+        var report = Path.GetTempFileName();
+        using var run = Process.Start(new ProcessStartInfo("mono", $"Desktop.exe --self-test \"{report}\"")
+            { WorkingDirectory = Path.GetDirectoryName(typeof(StartTests).Assembly.Location), UseShellExecute = false, RedirectStandardError = true })!;
+        var errors = run.StandardError.ReadToEnd();
+        Assert.True(run.WaitForExit(120000));
+        Assert.True(run.ExitCode == 0, errors);
+        using var json = JsonDocument.Parse(File.ReadAllText(report));
+        Assert.Equal(0, json.RootElement.GetProperty("Failures").GetInt32());
+        Assert.True(json.RootElement.GetProperty("Checks").GetInt32() > 2000);
+    }
+}
