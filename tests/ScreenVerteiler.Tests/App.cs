@@ -1,25 +1,50 @@
-using Melnevan.ScreenVerteiler;
+using System.Reflection;
+using System.Text.Json;
 using WindowsStandIn;
 
 namespace Melnevan.ScreenVerteiler.Tests;
 
 /// <summary>
-/// The program as its start builds it, inside the Windows stand-in, with its data in a fresh folder.
+/// The program inside the Windows stand-in, with its data in a folder of its own: started as its
+/// start does, or, behind the licence check, its window made as the first commit's tests make it.
 /// </summary>
 public sealed class App : IDisposable
 {
-    internal readonly string Data = Path.Combine(Path.GetTempPath(), "sv-tests-" + Guid.NewGuid().ToString("N"));
-    private readonly Thread thread;
+    internal readonly string Data;
+    internal readonly Thread Thread;
     internal readonly MainForm Form;
+    internal readonly Form? Activation;
+    private Control? invoker;
+    private readonly bool licensed;
 
-    public App()
+    public App(bool licensed = false, string? settings = null, string? data = null)
     {
+        this.licensed = licensed;
+        Data = data ?? Path.Combine(Path.GetTempPath(), "sv-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("MELNEVAN_SCREEN_VERTEILER_DATA_ROOT", Data);
         Environment.SetEnvironmentVariable("MELNEVAN_LICENSE_DATA_ROOT", Data);
-        thread = new Thread(() => Desktop.Main([])) { IsBackground = true };
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
+        if (settings is not null) { Directory.CreateDirectory(Path.GetDirectoryName(Settings.FilePath)!); File.WriteAllText(Settings.FilePath, settings); }
+        // A window of the program's thread that stays while the form hides, for calls onto that thread.
+        Thread = new Thread(() => { invoker = new Control(); _ = invoker.Handle; if (licensed) { Desktop.Install(); Application.Run(new MainForm(Settings.Load())); } else Desktop.Main([]); }) { IsBackground = true };
+        Thread.SetApartmentState(ApartmentState.STA);
+        Thread.Start();
         Form = Wait(() => Forms().OfType<MainForm>().FirstOrDefault(f => f.Visible));
+        if (!licensed) Activation = Wait(() => Forms().FirstOrDefault(f => f.Text == "Lizenz aktivieren" && f.Visible));
+    }
+
+    internal static Point Caption(Window w) => new(w.Seen.X + w.Seen.Width / 2, w.Seen.Top + 10);
+
+    /// <summary>
+    /// A user's drag at a user's pace: press, four moves, release, then time for the snap.
+    /// </summary>
+    internal static void Drag(Point from, Point to, bool shift = false)
+    {
+        if (shift) Desktop.Key(0xA0, true);
+        Desktop.Press(from); Thread.Sleep(150);
+        for (var i = 1; i <= 4; i++) { Desktop.MoveTo(new(from.X + (to.X - from.X) * i / 4, from.Y + (to.Y - from.Y) * i / 4)); Thread.Sleep(60); }
+        Desktop.Release();
+        if (shift) Desktop.Key(0xA0, false);
+        Thread.Sleep(500);
     }
 
     internal static Form[] Forms() { try { return Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { return []; } }
@@ -28,14 +53,31 @@ public sealed class App : IDisposable
     {
         for (var end = Environment.TickCount + ms; Environment.TickCount < end; Thread.Sleep(20))
             if (probe() is { } found) return found;
-        throw new TimeoutException();
+        throw new TimeoutException(string.Join(", ", Forms().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
     }
 
-    internal T Ui<T>(Func<T> action) => (T)Form.Invoke(action);
+    internal static void Until(Func<bool> probe, int ms = 5000) => Wait(() => probe() ? "" : null, ms);
+
+    internal T Ui<T>(Func<T> action) => (T)invoker!.Invoke(action);
+    internal void Ui(Action action) => invoker!.Invoke(action);
+
+    /// <summary>
+    /// A private field of the form, or of the object given.
+    /// </summary>
+    internal T Field<T>(string name, object? of = null) => (T)(of ?? Form).GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(of ?? Form)!;
+
+    internal static JsonElement Saved => JsonDocument.Parse(File.ReadAllText(Settings.FilePath)).RootElement;
+
+    internal string Status => Ui(() => Field<Label>("state").Text);
 
     public void Dispose()
     {
-        Ui(() => { foreach (var f in Forms().Where(f => f.Modal)) f.Close(); Form.Quit(); return 0; });
-        thread.Join(5000);
+        // The modal dialog's loop ends first, so the quit reaches the program's own loop.
+        if (Thread.IsAlive) Ui(() => { foreach (var f in Forms().Where(f => f.Modal)) f.Close(); });
+        if (Thread.IsAlive) Ui(Form.Quit);
+        // Mono posts the quit of a loop without a main form to the thread that first used Windows
+        // Forms, which in this test process is another one; this repeats it on the program's thread.
+        if (!licensed) N.PostMessage(invoker!.Handle, 0x12, 0, 0);
+        if (!Thread.Join(5000)) throw new TimeoutException("Das Programm endet nicht.");
     }
 }

@@ -9,11 +9,10 @@ public sealed class StartTests
     public void FirstStartShowsSettingsWithLicenceStripAndActivation()
     {
         using var app = new App();
-        var dialog = App.Wait(() => App.Forms().FirstOrDefault(f => f.Text == "Lizenz aktivieren" && f.Visible));
         var strip = app.Ui(() => string.Join("|", app.Form.Controls.OfType<StatusStrip>().Single().Items.Cast<ToolStripItem>().Select(i => i.Text)));
         Assert.Equal("Lizenz|Lizenzprüfung erforderlich · Deine Dateien bleiben erhalten", strip);
         Assert.Equal("Melnevan Screen Verteiler", app.Form.Text);
-        Assert.True(dialog.Modal);
+        Assert.True(app.Activation!.Modal);
     }
 
     [Fact]
