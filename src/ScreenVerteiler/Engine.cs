@@ -347,7 +347,7 @@ internal sealed class Engine : IDisposable
                 {
                     if ((input.Down?.Sequence ?? 0) <= drop.ReleaseSequence
                         && DragDecision.Current(drop.Epoch, epoch, Paused,
-                            input.Escape == drop.Escape, Alive(hwnd, drop.Identity))
+                            input.Escape != drop.Escape, Alive(hwnd, drop.Identity))
                         && !N.IsIconic(hwnd) && !Fullscreen(hwnd))
                         Finish(drop);
                 });
