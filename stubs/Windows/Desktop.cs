@@ -132,7 +132,7 @@ public static partial class Desktop
     {
         (uint Min, uint Max, uint Flags, Delegate Proc)[] targets;
         lock (Gate) targets = events.Values.Where(e => e.Min <= ev && ev <= e.Max && !((e.Flags & 2) != 0 && Own(hwnd) is not null)).ToArray();
-        foreach (var target in targets) target.Proc.DynamicInvoke((nint)0, ev, hwnd, obj, 0, 0u, (uint)Environment.TickCount);
+        foreach (var target in targets) target.Proc.DynamicInvoke((nint)0, ev, hwnd, obj, 0, 0u, Now());
     }
 
     private static Screen ScreenAt(Point p) => Screen.AllScreens.FirstOrDefault(s => s.Bounds.Contains(p)) ?? Screen.FromPoint(p);

@@ -1,5 +1,6 @@
 using System.Reflection;
 using System.Text.Json;
+using System.Text.Json;
 using WindowsStandIn;
 
 namespace Melnevan.ScreenVerteiler.Tests;
@@ -16,16 +17,29 @@ public sealed class App : IDisposable
     internal readonly Form? Activation;
     private Control? invoker;
     private readonly bool licensed;
+    /// <summary>
+    /// Under Mono a thread's message loop runs its timers only while the thread that first used
+    /// Windows Forms is inside a loop too, so this test run keeps such a thread looping.
+    /// </summary>
+    private static readonly Lazy<Thread> Main = new(() =>
+    {
+        using var ready = new ManualResetEventSlim();
+        var thread = new Thread(() => { _ = new Control().Handle; ready.Set(); while (true) Application.Run(); }) { IsBackground = true };
+        thread.Start();
+        ready.Wait();
+        return thread;
+    });
 
     public App(bool licensed = false, string? settings = null, string? data = null)
     {
         this.licensed = licensed;
+        _ = Main.Value;
         Data = data ?? Path.Combine(Path.GetTempPath(), "sv-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("MELNEVAN_SCREEN_VERTEILER_DATA_ROOT", Data);
         Environment.SetEnvironmentVariable("MELNEVAN_LICENSE_DATA_ROOT", Data);
         if (settings is not null) { Directory.CreateDirectory(Path.GetDirectoryName(Settings.FilePath)!); File.WriteAllText(Settings.FilePath, settings); }
         // A window of the program's thread that stays while the form hides, for calls onto that thread.
-        Thread = new Thread(() => { invoker = new Control(); _ = invoker.Handle; if (licensed) { Desktop.Install(); Application.Run(new MainForm(Settings.Load())); } else Desktop.Main([]); }) { IsBackground = true };
+        Thread = new Thread(() => { invoker = new Control(); _ = invoker.Handle; if (licensed) Licensed(); else Desktop.Main([]); }) { IsBackground = true };
         Thread.SetApartmentState(ApartmentState.STA);
         Thread.Start();
         Form = Wait(() => Forms().OfType<MainForm>().FirstOrDefault(f => f.Visible));
@@ -47,11 +61,24 @@ public sealed class App : IDisposable
         Thread.Sleep(500);
     }
 
+    /// <summary>
+    /// The window as Tests.cs makes it, licensed, in a loop of the same shape as the program's start.
+    /// </summary>
+    private static void Licensed()
+    {
+        Desktop.Install();
+        var context = new ApplicationContext();
+        var form = new MainForm(Settings.Load());
+        form.FormClosed += (_, _) => context.ExitThread();
+        form.Show();
+        Application.Run(context);
+    }
+
     internal static Form[] Forms() { try { return Application.OpenForms.Cast<Form>().ToArray(); } catch (InvalidOperationException) { return []; } }
 
     internal static T Wait<T>(Func<T?> probe, int ms = 15000) where T : class
     {
-        for (var end = Environment.TickCount + ms; Environment.TickCount < end; Thread.Sleep(20))
+        for (var end = Environment.TickCount + ms; Environment.TickCount < end; Thread.Sleep(50))
             if (probe() is { } found) return found;
         throw new TimeoutException(string.Join(", ", Forms().Select(f => f.GetType().Name + ":" + f.Text + ":" + f.Visible)));
     }
@@ -68,7 +95,19 @@ public sealed class App : IDisposable
 
     internal static JsonElement Saved => JsonDocument.Parse(File.ReadAllText(Settings.FilePath)).RootElement;
 
-    internal string Status => Ui(() => Field<Label>("state").Text);
+    // Read without a call onto the program's thread: such calls from another thread hold back
+    // that thread's timers under Mono, and the snapping waits on them.
+    internal string Status => Field<Label>("state").Text;
+
+    /// <summary>
+    /// Settings that hold one display configuration for the screen.
+    /// </summary>
+    internal static string Seeded(DisplayConfig config)
+    {
+        _ = Main.Value;
+        Desktop.Install();
+        return JsonSerializer.Serialize(new Settings { Displays = new() { [Displays.Read()[0].Id] = config } });
+    }
 
     public void Dispose()
     {
@@ -77,7 +116,7 @@ public sealed class App : IDisposable
         if (Thread.IsAlive) Ui(Form.Quit);
         // Mono posts the quit of a loop without a main form to the thread that first used Windows
         // Forms, which in this test process is another one; this repeats it on the program's thread.
-        if (!licensed) N.PostMessage(invoker!.Handle, 0x12, 0, 0);
+        N.PostMessage(invoker!.Handle, 0x12, 0, 0);
         if (!Thread.Join(5000)) throw new TimeoutException("Das Programm endet nicht.");
     }
 }

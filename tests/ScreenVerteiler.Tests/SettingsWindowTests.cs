@@ -7,16 +7,10 @@ namespace Melnevan.ScreenVerteiler.Tests;
 
 public sealed class SettingsWindowTests
 {
-    private static string Seeded(DisplayConfig config)
-    {
-        Desktop.Install();
-        return JsonSerializer.Serialize(new Settings { Displays = new() { [Displays.Read()[0].Id] = config } });
-    }
-
     [Fact]
     public void DisplayChoiceLoadsThatDisplaysSettings()
     {
-        using var app = new App(settings: Seeded(new() { Enabled = false, Layout = 4, Gap = 30 }));
+        using var app = new App(settings: App.Seeded(new() { Enabled = false, Layout = 4, Gap = 30 }));
         var monitors = app.Field<ComboBox>("monitors");
         Assert.Equal("Anzeige 1 · Generischer PnP-Monitor · 1920 × 1080", app.Ui(() => monitors.SelectedItem!.ToString()));
         Assert.Equal((false, 4, 30m), app.Ui(() => (app.Field<CheckBox>("enabled").Checked, app.Field<ComboBox>("layouts").SelectedIndex, app.Field<NumericUpDown>("gap").Value)));
@@ -111,7 +105,7 @@ public sealed class SettingsWindowTests
             Assert.Equal("Beschädigte Einstellungen: sichere Standardwerte wurden geladen.", app.Status);
         }
         Settings.Notice = "";
-        using var clamped = new App(settings: Seeded(new() { Layout = 99, Gap = 500 }));
+        using var clamped = new App(settings: App.Seeded(new() { Layout = 99, Gap = 500 }));
         Assert.Equal((6, 80m), clamped.Ui(() => (clamped.Field<ComboBox>("layouts").SelectedIndex, clamped.Field<NumericUpDown>("gap").Value)));
     }
 }
