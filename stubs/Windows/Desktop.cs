@@ -187,7 +187,8 @@ public static partial class Desktop
         },
         ["PostMessageW"] = (h, msg, wp, lp, _, _, _, _) =>
         {
-            if (h == 0xFFFF) { foreach (var f in Application.OpenForms.Cast<Form>().ToArray()) Post(f.Handle, (int)msg, wp, lp); return 1; }
+            // A broadcast reaches the windows that exist; a form without a handle has none yet.
+            if (h == 0xFFFF) { foreach (var f in Application.OpenForms.Cast<Form>().Where(f => f.IsHandleCreated).ToArray()) Post(f.Handle, (int)msg, wp, lp); return 1; }
             return Own(h) is not null ? (Post(h, (int)msg, wp, lp) ? 1 : 0) : Find(h) is not null ? 1 : 0;
         },
         ["GetAsyncKeyState"] = (vk, _, _, _, _, _, _, _) => { lock (Gate) return keys.Contains((int)vk) ? 0x8000 : 0; },

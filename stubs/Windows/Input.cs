@@ -44,8 +44,9 @@ public static partial class Desktop
     public static void Press(Point p)
     {
         Cursor = p;
-        lock (Gate) keys.Add(1);
+        // The low-level hooks see a button change before the asynchronous key state does.
         Mouse(0x201, p);
+        lock (Gate) keys.Add(1);
         if (WindowAt(p) is not { } w) return;
         var hit = Hit(w, p);
         if (hit != 2 && hit is < 10 or > 17) return;
@@ -70,8 +71,8 @@ public static partial class Desktop
 
     public static void Release()
     {
-        lock (Gate) keys.Remove(1);
         Mouse(0x202, Cursor);
+        lock (Gate) keys.Remove(1);
         EndLoop();
     }
 

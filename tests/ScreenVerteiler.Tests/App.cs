@@ -1,6 +1,5 @@
 using System.Reflection;
 using System.Text.Json;
-using System.Text.Json;
 using WindowsStandIn;
 
 namespace Melnevan.ScreenVerteiler.Tests;
@@ -49,12 +48,17 @@ public sealed class App : IDisposable
     internal static Point Caption(Window w) => new(w.Seen.X + w.Seen.Width / 2, w.Seen.Top + 10);
 
     /// <summary>
+    /// A press that the program has seen: its move loop's start is handled before anything else.
+    /// </summary>
+    internal void Press(Point at) { Desktop.Press(at); Ui(() => 0); }
+
+    /// <summary>
     /// A user's drag at a user's pace: press, four moves, release, then time for the snap.
     /// </summary>
-    internal static void Drag(Point from, Point to, bool shift = false)
+    internal void Drag(Point from, Point to, bool shift = false)
     {
         if (shift) Desktop.Key(0xA0, true);
-        Desktop.Press(from); Thread.Sleep(150);
+        Press(from); Thread.Sleep(150);
         for (var i = 1; i <= 4; i++) { Desktop.MoveTo(new(from.X + (to.X - from.X) * i / 4, from.Y + (to.Y - from.Y) * i / 4)); Thread.Sleep(60); }
         Desktop.Release();
         if (shift) Desktop.Key(0xA0, false);

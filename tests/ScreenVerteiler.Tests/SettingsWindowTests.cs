@@ -50,7 +50,7 @@ public sealed class SettingsWindowTests
             Assert.Equal(("Fortsetzen", "Pausiert – Fenster frei verschieben."), app.Ui(() => (app.Field<Button>("pause").Text, app.Status)));
             Assert.True(App.Saved.GetProperty("Paused").GetBoolean());
             var window = Desktop.Open(new Window { Bounds = new(100, 100, 600, 400) });
-            App.Drag(App.Caption(window), new(1500, 300));
+            app.Drag(App.Caption(window), new(1500, 300));
             Assert.Equal(new Rectangle(1200, 290, 600, 400), window.Bounds);
         }
         using var again = new App(licensed: true, data: data);

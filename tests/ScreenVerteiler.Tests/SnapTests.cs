@@ -17,7 +17,7 @@ public sealed class SnapTests
     private static Window Snapped(App app)
     {
         var w = Open();
-        App.Drag(App.Caption(w), new(1300, 300));
+        app.Drag(App.Caption(w), new(1300, 300));
         App.Until(() => w.Seen == Right);
         return w;
     }
@@ -34,7 +34,7 @@ public sealed class SnapTests
         using var app = new App(licensed: true);
         var overlay = app.Field<Overlay>("overlay", app.Field<Engine>("engine"));
         var w = Open();
-        Desktop.Press(App.Caption(w)); Thread.Sleep(150);
+        app.Press(App.Caption(w)); Thread.Sleep(150);
         Desktop.MoveTo(new(1300, 300));
         App.Until(() => overlay.Visible && overlay.Identification == null && app.Field<int>("zone", overlay) == 1);
         Desktop.Release();
@@ -48,9 +48,9 @@ public sealed class SnapTests
     {
         using var app = new App(licensed: true);
         var w = Open();
-        App.Drag(App.Caption(w), new(1300, 300), shift: true);
+        app.Drag(App.Caption(w), new(1300, 300), shift: true);
         Assert.Equal(new Rectangle(1000, 290, 600, 400), w.Bounds);
-        Desktop.Press(App.Caption(w)); Thread.Sleep(150);
+        app.Press(App.Caption(w)); Thread.Sleep(150);
         Desktop.MoveTo(new(300, 500)); Thread.Sleep(100);
         Desktop.Key(0x1B, true); Desktop.Key(0x1B, false); Desktop.Release(); Thread.Sleep(500);
         Assert.Equal(new Rectangle(1000, 290, 600, 400), w.Bounds);
@@ -62,11 +62,11 @@ public sealed class SnapTests
     {
         using var app = new App(licensed: true);
         var wide = Open(new Window { Bounds = new(100, 100, 600, 400), Minimum = new(960, 500) });
-        App.Drag(App.Caption(wide), new(1300, 300));
+        app.Drag(App.Caption(wide), new(1300, 300));
         Assert.Equal(new Rectangle(966, 12, 946, 1056), wide.Seen);
         Assert.Equal("Fenster in Zone 2 eingepasst.", app.Status);
         var wider = Open(new Window { Bounds = new(100, 100, 1000, 400), Minimum = new(1000, 500) });
-        App.Drag(App.Caption(wider), new(1300, 300));
+        app.Drag(App.Caption(wider), new(1300, 300));
         Assert.Equal("Diese Zone ist für die Mindestgröße des Fensters zu klein.", app.Status);
         Assert.Equal(new Rectangle(800, 290, 1000, 500), wider.Bounds);
     }
@@ -76,7 +76,7 @@ public sealed class SnapTests
     {
         using var app = new App(licensed: true);
         var w = Snapped(app);
-        App.Drag(App.Caption(w), new(300, 500), shift: true);
+        app.Drag(App.Caption(w), new(300, 500), shift: true);
         Thread.Sleep(300);
         Assert.Equal(new Rectangle(0, 490, 600, 400), w.Bounds);
     }
@@ -115,14 +115,14 @@ public sealed class SnapTests
             new Window { Bounds = new(100, 100, 600, 400), Elevated = true, Pid = 4343 } })
         {
             var w = Open(alone);
-            App.Drag(App.Caption(w), new(1300, 300));
+            app.Drag(App.Caption(w), new(1300, 300));
             Assert.Equal(new Rectangle(1000, 290, 600, 400), w.Bounds);
         }
         var keyboard = Open();
         Desktop.KeyboardMove(keyboard, new(1000, 290)); Thread.Sleep(400);
         Assert.Equal(new Rectangle(1000, 290, 600, 400), keyboard.Bounds);
         var resized = Snapped(app);
-        App.Drag(new(resized.Seen.Right - 1, 500), new(1700, 500));
+        app.Drag(new(resized.Seen.Right - 1, 500), new(1700, 500));
         var bounds = resized.Bounds;
         SystemEvent(app, "DisplayChanged", EventArgs.Empty);
         Thread.Sleep(400);

@@ -13,6 +13,10 @@ public sealed class StartTests
         Assert.Equal("Lizenz|Lizenzprüfung erforderlich · Deine Dateien bleiben erhalten", strip);
         Assert.Equal("Melnevan Screen Verteiler", app.Form.Text);
         Assert.True(app.Activation!.Modal);
+        // Unlicensed, the program snaps no window.
+        var w = WindowsStandIn.Desktop.Open(new WindowsStandIn.Window { Bounds = new(100, 100, 600, 400) });
+        app.Drag(App.Caption(w), new(1300, 300));
+        Assert.Equal(new Rectangle(1000, 290, 600, 400), w.Bounds);
     }
 
     [Fact]
