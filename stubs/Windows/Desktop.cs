@@ -82,6 +82,9 @@ public static partial class Desktop
             if (installed) return;
             installed = true;
         }
+        // Mono's input-method contexts are made and filtered without a lock, which crashes Xlib
+        // when a second thread runs a message loop (the program's input thread); Windows has none.
+        Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
         var table = Table();
         foreach (var dll in new[] { "user32", "kernel32", "dwmapi", "shcore", "advapi32", "crypt32" })
         {

@@ -23,6 +23,7 @@ public sealed class App : IDisposable
     private static readonly Lazy<Thread> Main = new(() =>
     {
         using var ready = new ManualResetEventSlim();
+        Desktop.Install();
         var thread = new Thread(() => { _ = new Control().Handle; ready.Set(); while (true) Application.Run(); }) { IsBackground = true };
         thread.Start();
         ready.Wait();
