@@ -51,6 +51,7 @@ public static partial class Desktop
     private static readonly Dictionary<uint, nint> threadWindows = [];
     private static readonly Dictionary<string, uint> messages = [];
     private static readonly HashSet<int> keys = [];
+    // Keeps the registered delegates alive for as long as the libraries call them.
     private static readonly List<Call> calls = [];
     private static nint next = 0x7F000000, awareness = -1;
     private static bool installed;
@@ -86,12 +87,13 @@ public static partial class Desktop
         // when a second thread runs a message loop (the program's input thread); Windows has none.
         Environment.SetEnvironmentVariable("MONO_WINFORMS_XIM_STYLE", "disabled");
         var table = Table();
+        calls.AddRange(table.Values);
         foreach (var dll in new[] { "user32", "kernel32", "dwmapi", "shcore", "advapi32", "crypt32" })
         {
             var library = dlopen(Path.Combine(Folder, $"lib{dll}.so"), 0x102);
             if (library == 0) throw new DllNotFoundException($"lib{dll}.so");
             var register = Marshal.GetDelegateForFunctionPointer<Register>(dlsym(library, "shim_register"));
-            foreach (var entry in table) { calls.Add(entry.Value); register(entry.Key, entry.Value); }
+            foreach (var entry in table) register(entry.Key, entry.Value);
         }
         using (var key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64).CreateSubKey(@"SOFTWARE\Microsoft\Cryptography"))
             if (key.GetValue("MachineGuid") is null) key.SetValue("MachineGuid", Guid.NewGuid().ToString());

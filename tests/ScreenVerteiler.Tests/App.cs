@@ -11,11 +11,10 @@ namespace Melnevan.ScreenVerteiler.Tests;
 public sealed class App : IDisposable
 {
     internal readonly string Data;
-    internal readonly Thread Thread;
+    private readonly Thread Thread;
     internal readonly MainForm Form;
     internal readonly Form? Activation;
     private Control? invoker;
-    private readonly bool licensed;
     /// <summary>
     /// Under Mono a thread's message loop runs its timers only while the thread that first used
     /// Windows Forms is inside a loop too, so this test run keeps such a thread looping.
@@ -32,7 +31,6 @@ public sealed class App : IDisposable
 
     public App(bool licensed = false, string? settings = null, string? data = null)
     {
-        this.licensed = licensed;
         _ = Main.Value;
         Data = data ?? Path.Combine(Path.GetTempPath(), "sv-tests-" + Guid.NewGuid().ToString("N"));
         Environment.SetEnvironmentVariable("MELNEVAN_SCREEN_VERTEILER_DATA_ROOT", Data);
