@@ -121,13 +121,13 @@ public static partial class Desktop
 
     private static Rectangle OwnBounds(Control c) => c.Parent is null ? c.Bounds : c.Parent.RectangleToScreen(c.Bounds);
 
-    private static bool Post(nint h, int msg, nint wp, nint lp)
-        => (bool)XplatUI.GetMethod("PostMessage", BindingFlags.Static | BindingFlags.NonPublic, null, [typeof(nint), Msg, typeof(nint), typeof(nint)], null)!
-            .Invoke(null, [h, Enum.ToObject(Msg, msg), wp, lp])!;
+    private static MethodInfo Queue(string name)
+        => XplatUI.GetMethod(name, BindingFlags.Static | BindingFlags.NonPublic, null, [typeof(nint), Msg, typeof(nint), typeof(nint)], null)!;
+    private static readonly MethodInfo PostMessage = Queue("PostMessage"), SendMessage = Queue("SendMessage");
 
-    private static nint Send(nint h, int msg, nint wp, nint lp)
-        => (nint)XplatUI.GetMethod("SendMessage", BindingFlags.Static | BindingFlags.NonPublic, null, [typeof(nint), Msg, typeof(nint), typeof(nint)], null)!
-            .Invoke(null, [h, Enum.ToObject(Msg, msg), wp, lp])!;
+    private static bool Post(nint h, int msg, nint wp, nint lp) => (bool)PostMessage.Invoke(null, [h, Enum.ToObject(Msg, msg), wp, lp])!;
+
+    private static nint Send(nint h, int msg, nint wp, nint lp) => (nint)SendMessage.Invoke(null, [h, Enum.ToObject(Msg, msg), wp, lp])!;
 
     /// <summary>
     /// Tells every WinEvent hook whose range holds the event; out-of-context hooks that skip their
@@ -365,26 +365,22 @@ public static partial class Desktop
     /// </summary>
     private static bool Place(nint h, int x, int y, int cx, int cy, uint flags)
     {
+        Rectangle Moved(Rectangle r, Size min)
+        {
+            if ((flags & 2) == 0) r.Location = new(x, y);
+            if ((flags & 1) == 0) r.Size = new(Math.Max(cx, min.Width), Math.Max(cy, min.Height));
+            return r;
+        }
         if (Own(h) is { } c)
         {
-            OnUi(c, () =>
-            {
-                var min = (c as Form)?.MinimumSize ?? Size.Empty;
-                var r = c.Bounds;
-                if ((flags & 2) == 0) r.Location = new(x, y);
-                if ((flags & 1) == 0) r.Size = new(Math.Max(cx, min.Width), Math.Max(cy, min.Height));
-                c.Bounds = r;
-            });
+            OnUi(c, () => c.Bounds = Moved(c.Bounds, (c as Form)?.MinimumSize ?? Size.Empty));
             return true;
         }
         if (Find(h) is not { } w) return false;
         lock (Gate)
         {
-            var r = w.Bounds;
-            if ((flags & 2) == 0) r.Location = new(x, y);
-            if ((flags & 1) == 0) r.Size = new(Math.Max(cx, w.Minimum.Width), Math.Max(cy, w.Minimum.Height));
-            w.Bounds = r;
-            if (!w.Zoomed && !w.Minimized) w.Normal = r;
+            w.Bounds = Moved(w.Bounds, w.Minimum);
+            if (!w.Zoomed && !w.Minimized) w.Normal = w.Bounds;
         }
         Raise(0x800B, h);
         return true;

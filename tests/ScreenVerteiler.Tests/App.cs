@@ -108,7 +108,6 @@ public sealed class App : IDisposable
     internal static string Seeded(DisplayConfig config)
     {
         _ = Main.Value;
-        Desktop.Install();
         return JsonSerializer.Serialize(new Settings { Displays = new() { [Displays.Read()[0].Id] = config } });
     }
 
