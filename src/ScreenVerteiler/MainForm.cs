@@ -165,7 +165,8 @@ internal sealed class MainForm : Form
         SystemEvents.DisplaySettingsChanged += DisplayChanged;
         SystemEvents.PowerModeChanged += PowerChanged;
         // Closing by the window's × only hides it; Quit sets exit so the close goes through.
-        FormClosing += (_, e) => { if (!exit) { e.Cancel = true; Hide(); } };
+        // A close that is not the user's (session end, an exit request) goes through as well.
+        FormClosing += (_, e) => { if (!exit && e.CloseReason == CloseReason.UserClosing) { e.Cancel = true; Hide(); } };
         FormClosed += (_, _) =>
         {
             closing = true;

@@ -97,6 +97,16 @@ public sealed class SettingsWindowTests
     }
 
     [Fact]
+    public void ExitFromOutsideEndsInsteadOfHiding()
+    {
+        using var app = new App();
+        app.Ui(app.Activation!.Close);
+        // A session's end closes with a reason other than the user's; Mono raises only this one.
+        app.Ui(Application.Exit);
+        App.Until(() => app.Form.IsDisposed);
+    }
+
+    [Fact]
     public void DamagedSettingsAreKeptAsideAndOutOfRangeValuesClamped()
     {
         using (var app = new App(settings: "{kaputt"))
