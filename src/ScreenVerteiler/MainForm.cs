@@ -67,7 +67,8 @@ internal sealed class MainForm : Form
             var screen = Screen.FromControl(this).WorkingArea;
             // Minimum size scales with DPI but is capped to the working area, so at 192 DPI the
             // 360×300 minimum becomes 720×600 unless the screen is smaller.
-            MinimumSize = new(Math.Min(screen.Width, 360 * (int)N.GetDpiForWindow(Handle) / 96), Math.Min(screen.Height, 300 * (int)N.GetDpiForWindow(Handle) / 96));
+            var dpi = (int)N.GetDpiForWindow(Handle);
+            MinimumSize = new(Math.Min(screen.Width, 360 * dpi / 96), Math.Min(screen.Height, 300 * dpi / 96));
             if (WindowState == FormWindowState.Normal)
             {
                 Width = Math.Min(Width, screen.Width); Height = Math.Min(Height, screen.Height);

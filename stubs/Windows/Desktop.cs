@@ -200,8 +200,7 @@ public static partial class Desktop
         ["WindowFromPoint"] = (packed, _, _, _, _, _, _, _) =>
         {
             var p = PointOf(packed);
-            lock (Gate) if (windows.LastOrDefault(w => !w.Closed && w.Visible && !w.Minimized && w.Bounds.Contains(p)) is { } w) return w.Handle;
-            return Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Bounds.Contains(p))?.Handle ?? (nint)0;
+            return WindowAt(p)?.Handle ?? Application.OpenForms.Cast<Form>().LastOrDefault(f => f.Visible && f.Bounds.Contains(p))?.Handle ?? (nint)0;
         },
         ["GetAncestor"] = (h, _, _, _, _, _, _, _) => Find(h) is not null ? h : Own(h)?.TopLevelControl?.Handle ?? (nint)0,
         ["IsZoomed"] = (h, _, _, _, _, _, _, _) => (Find(h)?.Zoomed ?? (Own(h) as Form)?.WindowState == FormWindowState.Maximized) ? 1 : 0,
