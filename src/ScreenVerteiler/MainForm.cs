@@ -243,7 +243,7 @@ internal sealed class MainForm : Form
     {
         // The null check covers messages that arrive before the engine is created in the
         // constructor.
-        if (m.Msg == 0x8251) engine?.DrainInput();
+        if (m.Msg == InputHooks.Message) engine?.DrainInput();
         else if (m.Msg == (int)Program.OpenMessage) Open();
         else base.WndProc(ref m);
     }
