@@ -114,8 +114,7 @@ public sealed class App : IDisposable
     public void Dispose()
     {
         // The modal dialog's loop ends first, so the quit reaches the program's own loop.
-        if (Thread.IsAlive && !Form.IsDisposed) Ui(() => { foreach (var f in Forms().Where(f => f.Modal)) f.Close(); });
-        if (Thread.IsAlive && !Form.IsDisposed) Ui(Form.Quit);
+        if (Thread.IsAlive && !Form.IsDisposed) { Ui(() => { foreach (var f in Forms().Where(f => f.Modal)) f.Close(); }); Ui(Form.Quit); }
         // Mono posts the quit of a loop without a main form to the thread that first used Windows
         // Forms, which in this test process is another one; this repeats it on the program's thread.
         N.PostMessage(invoker!.Handle, 0x12, 0, 0);
